@@ -132,9 +132,10 @@ namespace UnityEngine
             AssetBundle bundle = new AssetBundle();
             foreach (string line in new StreamReader(stream).ReadToEnd().Split('\n'))
             {
-                if (line.Trim().Length > 0)
+                string assetName = line.Trim();
+                if (assetName.Length > 0)
                 {
-                    bundle.assets[line.Trim()] = null;
+                    bundle.assets[assetName] = null;
                 }
             }
             return bundle;
