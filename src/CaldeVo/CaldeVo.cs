@@ -102,10 +102,10 @@ namespace CaldeVo
         private static void LanguageLoadStrings(Action<Language> orig, Language self)
         {
             orig.Invoke(self);
-            self.SetStringByToken("ELVITRO_SKIN_DOGNTSKINDEF_NAME", "Elvitro");
-            self.SetStringByToken("ELVITRO_SKIN_SIDEKICOSKINDEF_NAME", "Sidekico");
-            self.SetStringByToken("ELVITRO_SKIN_MICHAELSKINDEF_NAME", "Michael");
-            self.SetStringByToken("ELVITRO_SKIN_BALTOSKINDEF_NAME", "Balto");
+            self.SetStringByToken(ElvitroSkinDefSkinNameToken, "Elvitro");
+            self.SetStringByToken(SidekicoSkinDefSkinNameToken, "Sidekico");
+            self.SetStringByToken(MichaelSkinDefSkinNameToken, "Michael");
+            self.SetStringByToken(BaltoSkinDefSkinNameToken, "Balto");
         }
 
         private static void Nothing(Action<SkinDef> orig, SkinDef self)
