@@ -59,8 +59,7 @@ namespace CaldeVo
         {
             Instance = this;
 
-            Assembly thisAssembly = Assembly.GetExecutingAssembly();
-            using (Stream manifestResourceStream = thisAssembly.GetManifestResourceStream("CaldeVo.dogntcaldevo"))
+            using (Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CaldeVo.dogntcaldevo"))
             {
                 assetBundle = AssetBundle.LoadFromStream(manifestResourceStream);
             }
