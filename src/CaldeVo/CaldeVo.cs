@@ -202,7 +202,7 @@ namespace CaldeVo
             catch (FieldException e)
             {
                 InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\"");
-                InstanceLogger.LogWarning($"Field causing issue: " + e.Message);
+                InstanceLogger.LogWarning($"Field causing issue: {e.Message}");
                 InstanceLogger.LogError(e.InnerException);
             }
             catch (Exception e)
@@ -304,7 +304,7 @@ namespace CaldeVo
             catch (FieldException e)
             {
                 InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\"");
-                InstanceLogger.LogWarning($"Field causing issue: " + e.Message);
+                InstanceLogger.LogWarning($"Field causing issue: {e.Message}");
                 InstanceLogger.LogError(e.InnerException);
             }
             catch (Exception e)
@@ -386,7 +386,7 @@ namespace CaldeVo
             catch (FieldException e)
             {
                 InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\"");
-                InstanceLogger.LogWarning($"Field causing issue: " + e.Message);
+                InstanceLogger.LogWarning($"Field causing issue: {e.Message}");
                 InstanceLogger.LogError(e.InnerException);
             }
             catch (Exception e)
@@ -468,7 +468,7 @@ namespace CaldeVo
             catch (FieldException e)
             {
                 InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\"");
-                InstanceLogger.LogWarning($"Field causing issue: " + e.Message);
+                InstanceLogger.LogWarning($"Field causing issue: {e.Message}");
                 InstanceLogger.LogError(e.InnerException);
             }
             catch (Exception e)
